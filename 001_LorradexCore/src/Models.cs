@@ -23,4 +23,20 @@ namespace Lorradex.Core
         string DocType,
         string Perspective,
         List<ImportantTerm> Terms);
+
+    public record PartyAssignment(
+        string PartyName,
+        int RoleIndex);
+
+    public record TwoPartyResult(
+        string DocType,
+        List<string> RoleTaxonomy,
+        List<PartyAssignment> Assignments);
+
+    public record Entity(
+        string Text,
+        string Label);
+
+    public record EntitiesResult(
+        List<Entity> Entities);
 }

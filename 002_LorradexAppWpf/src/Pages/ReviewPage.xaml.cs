@@ -434,8 +434,8 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
         var ok = await _shell.ConfirmAsync(
             title: "Select another document?",
             message: "This will reset your current review session.",
-            confirmText: "Select",
-            cancelText: "Cancel");
+            primaryText: "Select",
+            secondaryText: "Cancel");
         if (!ok) return;
         try { _reviewCts?.Cancel(); } catch { }
         try { _draftCts?.Cancel(); } catch { }
@@ -453,8 +453,8 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
         var ok = await _shell.ConfirmAsync(
             title: "Change party?",
             message: "The AI will reanalyze the document and this will reset your current review session.",
-            confirmText: "Change",
-            cancelText: "Cancel");
+            primaryText: "Change",
+            secondaryText: "Cancel");
 
         // On cancel the radios are reset with the flag off so setting IsChecked does not re-enter
         // this handler.
@@ -984,8 +984,8 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
             var accept = await _shell.ConfirmAsync(
                 title: "Accept changes first",
                 message: "This clause already contains tracked changes that should be accepted before redrafting again.\nAccept changes?",
-                confirmText: "Accept & Redraft",
-                cancelText: "Cancel");
+                primaryText: "Accept & Redraft",
+                secondaryText: "Cancel");
             if (!accept) return;
 
             await _wordOpGate.WaitAsync();
@@ -1122,6 +1122,22 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
 
             var found = FindDescendant<TChild>(child, name);
             if (found != null) return found;
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// Walks up from the element (not counting it) and returns the nearest parent of the type, or
+    /// null if none exists.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? child)
+        where T : DependencyObject
+    {
+        while (child != null)
+        {
+            child = child is Visual ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+            if (child is T match) return match;
         }
 
         return null;
@@ -1345,7 +1361,7 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
                     r.HighlightColorIndex = SelectedHighlightColor;
                 }
 
-                WordHighlight.ScrollToRange(_doc, r, begin: true);
+                WordHighlight.ScrollToRange(_doc, r, select: true);
             }
             finally
             {
@@ -1363,6 +1379,55 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
     /// more just grow to three digits.
     /// </summary>
     private string BookmarkNameForIndex(int index) => $"{_bookmarkPrefix}_T{index:D2}";
+
+    private void ActivateSelectedWordDocument()
+        => _doc = Lorradex.App.Wpf.Services.PageShared.ActivateWordDocument(_selectedDocument.FullName);
+
+    /// <summary>
+    /// Removes this run's bookmarks (those carrying the current prefix). Best-effort: a bookmark
+    /// Word refuses to delete stays behind, harmless under its unique prefix.
+    /// </summary>
+    private void ClearReviewBookmarks()
+    {
+        if (_doc == null) return;
+        try
+        {
+            // Collected first, since deleting while enumerating the collection would skip some.
+            var ours = new List<Bookmark>();
+            foreach (Bookmark b in _doc.Bookmarks)
+                if (b.Name.StartsWith(_bookmarkPrefix, StringComparison.OrdinalIgnoreCase)) ours.Add(b);
+            foreach (var b in ours)
+                b.Delete();
+        }
+        catch (COMException) { }
+    }
+
+    /// <summary>
+    /// The range of the term's bookmark, or null when the bookmark does not exist or Word refuses.
+    /// </summary>
+    private Microsoft.Office.Interop.Word.Range? TryGetBookmarkRange(int index)
+    {
+        if (_doc == null) return null;
+        var name = BookmarkNameForIndex(index);
+        try
+        {
+            return _doc.Bookmarks.Exists(name) ? _doc.Bookmarks[name].Range : null;
+        }
+        catch (COMException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Points the named bookmark at the range, replacing a bookmark of that name.
+    /// </summary>
+    private void UpsertBookmark(string name, Microsoft.Office.Interop.Word.Range range)
+    {
+        if (_doc == null) return;
+        if (_doc.Bookmarks.Exists(name)) _doc.Bookmarks[name].Delete();
+        _doc.Bookmarks.Add(name, range);
+    }
 
     private void StopBookmarkPrefetch()
     {

@@ -299,6 +299,28 @@ namespace Lorradex.App.Wpf.Pages
 
         private void DocsTimer_Tick(object? sender, EventArgs e) => RefreshOpenDocuments();
 
+        /// <summary>
+        /// Lists the running Word's open documents; none when Word is not running. When Word fails
+        /// mid-read (busy, a document closing), this tick is skipped and the list stays as it was.
+        /// </summary>
+        private void RefreshOpenDocuments()
+        {
+            var snapshot = new List<DocumentOption>();
+            try
+            {
+                foreach (var d in PageShared.GetOpenWordDocuments())
+                    snapshot.Add(new DocumentOption { Title = d.Name, FullName = d.FullName, CharCount = d.Characters.Count });
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            ApplySnapshot(snapshot);
+        }
+
+        private void ActivateSelectedWordDocument()
+            => _doc = PageShared.ActivateWordDocument(SelectedDocument?.FullName);
+
         private void StartDocumentsPolling()
         {
             // Hooks Tick only once. Repeated Start calls after cancel or error must not add more
@@ -652,8 +674,8 @@ namespace Lorradex.App.Wpf.Pages
             var confirm = await _shell.ConfirmAsync(
                 title: "Select another document?",
                 message: "This will reset your current review session.",
-                confirmText: "Select",
-                cancelText: "Cancel");
+                primaryText: "Select",
+                secondaryText: "Cancel");
 
             if (!confirm) return;
 
@@ -798,7 +820,7 @@ namespace Lorradex.App.Wpf.Pages
                     message: $"Update available: a new version ({result.LatestVersion}) is available.\n{notes}",
                     kind: ToastKind.Info,
                     seconds: 10,
-                    action: () =>
+                    onClick: () =>
                     {
                         if (!UpdateService.TryOpenUrl("https://lorradex.example/download", out _))
                         {

@@ -58,13 +58,13 @@ namespace Lorradex.App.Wpf.Pages
                 // Falls back to monthly whenever the annual option is not explicitly checked,
                 // including a null control.
                 var interval = AnnualRadio?.IsChecked == true
-                    ? BillingService.BillingInterval.Year
-                    : BillingService.BillingInterval.Month;
+                    ? BillingService.BillingInterval.Annual
+                    : BillingService.BillingInterval.Monthly;
 
                 var checkoutUrl = await BillingService.CreateCheckoutSessionAsync(
                     _session,
-                    returnUrlSuccess: "lorradex://stripe/subscription/success",
-                    returnUrlCancel: "lorradex://stripe/subscription/cancel",
+                    successUrl: "lorradex://stripe/subscription/success",
+                    cancelUrl: "lorradex://stripe/subscription/cancel",
                     interval: interval
                 );
                 OpenInBrowser(checkoutUrl);

@@ -76,7 +76,7 @@ namespace Lorradex.App.Wpf.Services
                     email: email ?? string.Empty,
                     idToken: idToken,
                     accessToken: accessToken,
-                    tokenExpiresUtc: expires,
+                    expiresUtc: expires,
                     displayName: displayName ?? email ?? string.Empty,
                     externalUserId: externalUserId
                 );
@@ -131,7 +131,7 @@ namespace Lorradex.App.Wpf.Services
                     email: email ?? string.Empty,
                     idToken: idToken,
                     accessToken: access,
-                    tokenExpiresUtc: expires,
+                    expiresUtc: expires,
                     displayName: displayName ?? email ?? string.Empty,
                     externalUserId: externalUserId
                 );

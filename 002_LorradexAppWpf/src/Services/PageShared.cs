@@ -306,6 +306,42 @@ internal static class PageShared
             );
         }
     }
+    /// <summary>
+    /// The running Word's open documents, reached through its active document. None when Word is
+    /// not running or has no document open; errors while reading the list reach the caller.
+    /// </summary>
+    public static List<Microsoft.Office.Interop.Word.Document> GetOpenWordDocuments()
+    {
+        var docs = new List<Microsoft.Office.Interop.Word.Document>();
+        Microsoft.Office.Interop.Word.Document? active;
+        try { active = CoreApp.GetActiveDocument(); }
+        catch { return docs; }
+        if (active == null) return docs;
+
+        foreach (Microsoft.Office.Interop.Word.Document d in active.Application.Documents)
+            docs.Add(d);
+        return docs;
+    }
+
+    /// <summary>
+    /// Finds the open document whose FullName matches, ignoring case, and activates it in Word;
+    /// null when it is no longer open. Shared by the document and review pages.
+    /// </summary>
+    public static Microsoft.Office.Interop.Word.Document? ActivateWordDocument(string? fullName)
+    {
+        if (string.IsNullOrWhiteSpace(fullName)) return null;
+        try
+        {
+            var doc = GetOpenWordDocuments().FirstOrDefault(d => string.Equals(d.FullName, fullName, StringComparison.OrdinalIgnoreCase));
+            doc?.Activate();
+            return doc;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
     public static bool TryBeginUpdateCheck()
     {
         // Returns true only for the first caller across all threads for the process lifetime.

@@ -1113,8 +1113,8 @@ namespace Lorradex.Core
                             bool spaceAfter = IsSpaceLike(after);
 
                             // A space is added only when a word from the insert would otherwise
-                            // run into a preceding letter or digit.
-                            if (!spaceBefore && char.IsLetterOrDigit(prevCtx) && StartsWordish(ins[0]) && !IsSpaceLike(ins[0]))
+                            // run into a preceding letter, digit or sentence punctuation.
+                            if (!spaceBefore && (char.IsLetterOrDigit(prevCtx) || NeedsSpaceAfter(prevCtx)) && StartsWordish(ins[0]) && !IsSpaceLike(ins[0]))
                                 ins = " " + ins;
 
                             if (!spaceAfter && ins.Length > 0)

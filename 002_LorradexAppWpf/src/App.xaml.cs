@@ -69,6 +69,7 @@ namespace Lorradex.App.Wpf
             _auth = new AuthService(_session);
 
             var shell = new ShellWindow(_session, _auth);
+            shell.Closed += (_, _) => Shutdown();
             Current.MainWindow = shell;
             shell.Show();
 

@@ -52,10 +52,11 @@ namespace Lorradex.Core
         public static async Task<TwoPartyResult> PreDetectPartiesAsync(
             string entitiesJson, string[] candidateNames, ChatClient chat, CancellationToken ct = default)
         {
+            using var document = JsonDocument.Parse(entitiesJson);
             var user = JsonSerializer.Serialize(new
             {
                 candidate_names = candidateNames,
-                document = JsonDocument.Parse(entitiesJson).RootElement,
+                document = document.RootElement,
             });
             return await CompleteJsonAsync<TwoPartyResult>(chat, DetectPartiesPrompt, user, ct);
         }

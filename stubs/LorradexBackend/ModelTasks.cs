@@ -179,7 +179,7 @@ namespace Lorradex.Backend
         private static string Draft(JsonElement request)
         {
             var instructions = Str(request, "instructions");
-            var numbers = Regex.Matches(Str(request, "document"), @"(?m)^\s*(\d{1,3})\.(?:\d|\s)").Select(m => int.Parse(m.Groups[1].Value));
+            var numbers = Regex.Matches(Str(request, "document"), @"(?<![^\r\n])\s*(\d{1,3})\.(?:\d|\s)").Select(m => int.Parse(m.Groups[1].Value));
             var n = numbers.DefaultIfEmpty(0).Max() + 1;
             var heading = Regex.Match(instructions, @"\b(?!(?:a|an|the|new)\b)([A-Za-z-]+)\s+clause\b", RegexOptions.IgnoreCase);
             var parts = instructions.Split(new[] { ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)

@@ -141,8 +141,9 @@ namespace Lorradex.Core.Tests
         [Fact]
         public async Task DraftNewClause_BuildsANumberedClauseFromTheInstructions()
         {
+            // The app passes the document as Word gives it, paragraphs ended by \r alone.
             var clause = await BackendProxy.DraftNewClauseAsync(
-                Contract, "Add a confidentiality clause: the Supplier must keep the Customer's data secret for five years", _chat);
+                Contract.Replace('\n', '\r'), "Add a confidentiality clause: the Supplier must keep the Customer's data secret for five years", _chat);
 
             Assert.Equal("4. Confidentiality\n4.1 The Supplier shall keep the Customer's data secret for five years.", clause);
         }

@@ -7,7 +7,8 @@ namespace Lorradex.Backend
     /// Hosts the stand-in proxy: POST /v1/chat/completions, answered in the OpenAI chat-completion
     /// shape by <see cref="ModelTasks"/>. Like a real model it stops at an output limit (setting
     /// MaxOutputTokens, default 4096, or the request's max_completion_tokens when lower), cutting the
-    /// reply there with finish_reason "length".
+    /// reply there with finish_reason "length". The backend's billing and feedback routes are added
+    /// by <see cref="BillingStandIn"/>.
     /// </summary>
     public static class BackendStandIn
     {
@@ -19,6 +20,7 @@ namespace Lorradex.Backend
             var app = WebApplication.CreateBuilder(args).Build();
             var maxOutputTokens = app.Configuration.GetValue("MaxOutputTokens", 4096);
             app.MapPost("/v1/chat/completions", (HttpRequest request) => CompleteAsync(request, maxOutputTokens));
+            BillingStandIn.Map(app);
             return app;
         }
 

@@ -14,47 +14,52 @@ namespace Lorradex.Core
     /// </summary>
     public static class PythonEntities
     {
+        private static readonly object LaunchLock = new();
+
         public static async Task LaunchAsync()
         {
-            // Checked twice, here to skip the thread hop and again inside the task, because two
-            // callers can both pass this check before either initializes.
+            // Checked twice, here to skip the thread hop and again inside the task under the lock,
+            // because two callers can both pass this check before either initializes.
             if (PythonEngine.IsInitialized) return;
             await Task.Run(() =>
             {
-                if (PythonEngine.IsInitialized) return;
-
-                // Release exe folder: DLL sits in subfolder "python". Dev: use registry or relative PythonML path.
-                var baseDir = AppContext.BaseDirectory;
-                var embeddedDll = Path.Combine(baseDir, "python", "python313.dll");
-                // Runtime.PythonDLL has to be set before PythonEngine.Initialize, because the
-                // runtime binds to that DLL when it starts.
-                Runtime.PythonDLL = File.Exists(embeddedDll)
-                    ? embeddedDll
-                    : FindPythonDllViaPep514("3.13");
-                PythonEngine.Initialize();
-                // Initialize leaves the GIL held by this thread; releasing it here is what lets
-                // later Py.GIL() calls on other threads take it.
-                PythonEngine.BeginAllowThreads();
-
-                using (Py.GIL())
+                lock (LaunchLock)
                 {
-                    var embeddedSitePackages = Path.Combine(baseDir, "python", "Lib", "site-packages");
-                    var embeddedPythonML = Path.Combine(baseDir, "PythonML");
-                    var pythonmlPath = Directory.Exists(embeddedPythonML)
-                        ? embeddedPythonML
-                        : Path.GetFullPath(Path.Combine(baseDir, @"..\..\..\PythonML\"));
-                    var venv = Path.Combine(pythonmlPath, "venv");
-                    var sitePackages = Directory.Exists(embeddedSitePackages)
-                        ? embeddedSitePackages
-                        : Path.Combine(venv, @"Lib\site-packages");
-                    dynamic sys = Py.Import("sys");
-                    // Appended, so any entry already on sys.path is searched before site-packages
-                    // and the PythonML folder.
-                    sys.path.append(sitePackages);
-                    sys.path.append(pythonmlPath);
-                    // Importing once here brings load errors up at launch instead of at the first
-                    // extraction.
-                    Py.Import("PythonML");
+                    if (PythonEngine.IsInitialized) return;
+
+                    // Release exe folder: DLL sits in subfolder "python". Dev: use registry or relative PythonML path.
+                    var baseDir = AppContext.BaseDirectory;
+                    var embeddedDll = Path.Combine(baseDir, "python", "python313.dll");
+                    // Runtime.PythonDLL has to be set before PythonEngine.Initialize, because the
+                    // runtime binds to that DLL when it starts.
+                    Runtime.PythonDLL = File.Exists(embeddedDll)
+                        ? embeddedDll
+                        : FindPythonDllViaPep514("3.13");
+                    PythonEngine.Initialize();
+                    // Initialize leaves the GIL held by this thread; releasing it here is what lets
+                    // later Py.GIL() calls on other threads take it.
+                    PythonEngine.BeginAllowThreads();
+
+                    using (Py.GIL())
+                    {
+                        var embeddedSitePackages = Path.Combine(baseDir, "python", "Lib", "site-packages");
+                        var embeddedPythonML = Path.Combine(baseDir, "PythonML");
+                        var pythonmlPath = Directory.Exists(embeddedPythonML)
+                            ? embeddedPythonML
+                            : Path.GetFullPath(Path.Combine(baseDir, @"..\..\..\PythonML\"));
+                        var venv = Path.Combine(pythonmlPath, "venv");
+                        var sitePackages = Directory.Exists(embeddedSitePackages)
+                            ? embeddedSitePackages
+                            : Path.Combine(venv, @"Lib\site-packages");
+                        dynamic sys = Py.Import("sys");
+                        // Appended, so any entry already on sys.path is searched before site-packages
+                        // and the PythonML folder.
+                        sys.path.append(sitePackages);
+                        sys.path.append(pythonmlPath);
+                        // Importing once here brings load errors up at launch instead of at the first
+                        // extraction.
+                        Py.Import("PythonML");
+                    }
                 }
             });
         }

@@ -783,7 +783,9 @@ namespace Lorradex.Core
                     int p = toParas[0].IndexOf(firstLive, StringComparison.Ordinal);
                     if (p > 0)
                     {
-                        string prefix = toParas[0].Substring(0, p).TrimEnd();
+                        // The text before the heading and the text after it make the paragraph
+                        // that follows it.
+                        string prefix = (toParas[0].Substring(0, p).TrimEnd() + " " + toParas[0].Substring(p + firstLive.Length).TrimStart()).TrimEnd();
                         toParas[0] = firstLive;
                         if (!string.IsNullOrWhiteSpace(prefix)) toParas.Insert(1, prefix.TrimStart());
                     }
@@ -1415,7 +1417,9 @@ namespace Lorradex.Core
                         int p = newTexts[0].IndexOf(firstLive, StringComparison.Ordinal);
                         if (p > 0)
                         {
-                            string prefix = newTexts[0].Substring(0, p).TrimEnd();
+                            // The text before the heading and the text after it make the
+                            // paragraph that follows it.
+                            string prefix = (newTexts[0].Substring(0, p).TrimEnd() + " " + newTexts[0].Substring(p + firstLive.Length).TrimStart()).TrimEnd();
                             newTexts[0] = firstLive;
                             if (!string.IsNullOrWhiteSpace(prefix)) newTexts.Insert(1, prefix.TrimStart());
                         }
@@ -1805,10 +1809,10 @@ namespace Lorradex.Core
                     if (n == 'u' && i + 5 < s.Length &&
                         IsHex(s[i + 2]) && IsHex(s[i + 3]) && IsHex(s[i + 4]) && IsHex(s[i + 5]))
                     {
-                        // Four hex digits always give a value of at most 0xFFFF. A lone surrogate
-                        // code makes char.ConvertFromUtf32 throw.
+                        // Four hex digits always give a value of at most 0xFFFF. Each is appended
+                        // as one UTF-16 unit, so the two halves of an escaped surrogate pair join.
                         int code = Convert.ToInt32(s.Substring(i + 2, 4), 16);
-                        sb.Append(char.ConvertFromUtf32(code));
+                        sb.Append((char)code);
                         i += 5;
                         continue;
                     }

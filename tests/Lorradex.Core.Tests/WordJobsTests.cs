@@ -15,6 +15,13 @@ namespace Lorradex.Core.Tests
             "Either party may terminate this Agreement on written notice. The Supplier is not liable for indirect loss.\r" +
             "Signed by the parties.\r";
 
+        // A "...:" heading paragraph, and a redraft that runs it into its clause.
+        private const string Heading = "Payment terms:\rThe Customer shall pay within 14 days.\rSigned.\r";
+        private const string HeadingMerged = "The Customer shall pay within 30 days. Payment terms: Interest runs on late sums.";
+        private const string HeadingSplit = "Payment terms:\rThe Customer shall pay within 30 days. Interest runs on late sums.\rSigned.\r";
+
+        private static Microsoft.Office.Interop.Word.Range HeadingSpan(Document doc) => doc.Range(0, Heading.IndexOf("Signed", StringComparison.Ordinal));
+
         private static ImportantTerm Term(string start, string end, bool shortSpan = false, bool selfCheck = true, double hint = 0.5)
             => new("Term", start, end, shortSpan, "Why it matters.", selfCheck, hint);
 
@@ -74,6 +81,12 @@ namespace Lorradex.Core.Tests
                 Collapse(doc.Content.Text));
             Assert.True(doc.Content.Revisions.Count > 0);
             Assert.False(doc.TrackRevisions);
+
+            // The heading keeps its own paragraph, and all the clause text follows it.
+            doc = new Document(Heading);
+            WordHighlight.ApplyTrackedDiff(doc, HeadingSpan(doc), HeadingSpan(doc).Text, HeadingMerged);
+
+            Assert.Equal(HeadingSplit, Collapse(doc.Content.Text));
         }
 
         [Fact]
@@ -97,6 +110,11 @@ namespace Lorradex.Core.Tests
 
             Assert.Equal(Contract, doc.Content.Text);
             Assert.False(doc.TrackRevisions);
+
+            doc = new Document(Heading);
+            WordHighlight.ApplyTrackedDiffLegacy(doc, HeadingSpan(doc), HeadingSpan(doc).Text, HeadingMerged);
+
+            Assert.Equal(HeadingSplit, Collapse(doc.Content.Text));
         }
 
         [Fact]

@@ -284,10 +284,11 @@ namespace Lorradex.App.Wpf
             if (!Dispatcher.CheckAccess())
                 return Dispatcher.InvokeAsync(() => ConfirmAsync(title, message, primaryText, secondaryText)).Task.Unwrap();
 
-            // A second request while a dialog is open gets the same pending task, so it shares the
-            // first dialog's answer and text.
+            // A second request while a dialog is open waits for that dialog to close, then shows
+            // its own, so each request gets its own answer.
             if (_dialogTcs != null)
-                return _dialogTcs.Task;
+                return _dialogTcs.Task.ContinueWith(_ => ConfirmAsync(title, message, primaryText, secondaryText),
+                    TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
 
             // Continuations run asynchronously, so awaiting code does not run inside CloseDialog
             // while the fade is being set up.

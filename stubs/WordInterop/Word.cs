@@ -60,6 +60,8 @@ public enum WdWindowState { wdWindowStateNormal = 0, wdWindowStateMaximize = 1, 
 
 public enum WdSelectionType { wdSelectionIP = 1, wdSelectionNormal = 2 }
 
+public enum WdRevisionType { wdRevisionInsert = 1, wdRevisionDelete = 2 }
+
 /// <summary>The Word program: one window, holding the document that created it.</summary>
 public class Application
 {
@@ -147,7 +149,7 @@ public class Document
 {
     private readonly List<WeakReference<Range>> _live = new();
     private int _pruneAt = 1024;
-    private readonly List<Range> _revisions = new();
+    private readonly List<Revision> _revisions = new();
 
     public Document(string text, string? fullName = null)
     {
@@ -223,15 +225,15 @@ public class Document
         if (TrackRevisions)
         {
             // Deleted text leaves the story; its revision is a point where it was.
-            if (e > s) _revisions.Add(new Range(this, s, s));
-            if (n > 0) _revisions.Add(new Range(this, s, s + n));
+            if (e > s) _revisions.Add(new Revision(new Range(this, s, s), WdRevisionType.wdRevisionDelete));
+            if (n > 0) _revisions.Add(new Revision(new Range(this, s, s + n), WdRevisionType.wdRevisionInsert));
         }
         return e - s;
     }
 
-    internal int CountRevisions(int start, int end) => _revisions.Count(r => Touches(r, start, end));
+    internal List<Revision> RevisionsTouching(int start, int end) => _revisions.FindAll(r => Touches(r.Range, start, end));
 
-    internal void AcceptRevisions(int start, int end) => _revisions.RemoveAll(r => Touches(r, start, end));
+    internal void AcceptRevisions(int start, int end) => _revisions.RemoveAll(r => Touches(r.Range, start, end));
 
     private static bool Touches(Range r, int start, int end) => r.Start <= end && r.End >= start;
 
@@ -513,15 +515,29 @@ public class Tables
 }
 
 /// <summary>The tracked revisions that intersect or touch a range.</summary>
-public class Revisions
+public class Revisions : IEnumerable
 {
     private readonly Range _owner;
 
     internal Revisions(Range owner) => _owner = owner;
 
-    public int Count => _owner.Doc.CountRevisions(_owner.Start, _owner.End);
+    public int Count => _owner.Doc.RevisionsTouching(_owner.Start, _owner.End).Count;
 
     public void AcceptAll() => _owner.Doc.AcceptRevisions(_owner.Start, _owner.End);
+
+    public IEnumerator GetEnumerator() => _owner.Doc.RevisionsTouching(_owner.Start, _owner.End).GetEnumerator();
+}
+
+/// <summary>
+/// One tracked change. Deleted text leaves the story here, so a deletion's range is the point
+/// where it was.
+/// </summary>
+public class Revision
+{
+    internal Revision(Range range, WdRevisionType type) => (Range, Type) = (range, type);
+
+    public Range Range { get; }
+    public WdRevisionType Type { get; }
 }
 
 /// <summary>Plain text carries no list numbering.</summary>

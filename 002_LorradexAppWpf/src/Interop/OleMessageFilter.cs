@@ -40,9 +40,9 @@ internal sealed class OleMessageFilter : IOleMessageFilter
 
     int IOleMessageFilter.RetryRejectedCall(IntPtr hTaskCallee, int dwTickCount, int dwRejectType)
     {
-        // Reject type 1 means the callee is busy: retry after 200 ms. Any other rejection returns
-        // -1, cancelling the call.
-        if (dwRejectType == 1)
+        // Reject type 2 (SERVERCALL_RETRYLATER) means the callee is busy: retry after 200 ms. Any
+        // other rejection returns -1, cancelling the call.
+        if (dwRejectType == 2)
         {
             return 200;
         }

@@ -333,7 +333,13 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
         }
         catch (Exception)
         {
-            // Non-blocking.
+            // Non-blocking: the page stays, and the review can be run again.
+            _shell.ShowToast(
+                "Could not review important terms for the selected party.\n\nPlease try again.",
+                ToastKind.Error,
+                120,
+                () => Dispatcher.BeginInvoke(new Action(async () => await RerunReviewTryAgain("retry_toast"))),
+                "Try again");
         }
     }
 
@@ -456,8 +462,18 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
             primaryText: "Change",
             secondaryText: "Cancel");
 
-        // On cancel the radios are reset with the flag off so setting IsChecked does not re-enter
-        // this handler.
+        // Usage and the open document are checked before the party changes, so a refused change
+        // keeps the earlier party, which the shown terms belong to.
+        ok = ok && await Lorradex.App.Wpf.Services.PageShared.EnsureUsageAllowedAsync(_session, _shell, _session.BillingInitTask);
+        if (ok) ActivateSelectedWordDocument();
+        if (ok && _doc == null)
+        {
+            _shell.ShowToast("Please make sure the selected Word document is open.", ToastKind.Warning);
+            ok = false;
+        }
+
+        // On cancel or refusal the radios are reset with the flag off so setting IsChecked does
+        // not re-enter this handler.
         if (!ok)
         {
             _partySelectionReady = false;
@@ -473,9 +489,6 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
         _chosenRole = (_two.RoleTaxonomy != null && assignment.RoleIndex >= 0 && assignment.RoleIndex < _two.RoleTaxonomy.Count)
             ? _two.RoleTaxonomy[assignment.RoleIndex]
             : "Selected party";
-
-        if (!await Lorradex.App.Wpf.Services.PageShared.EnsureUsageAllowedAsync(_session, _shell, _session.BillingInitTask))
-            return;
 
         // Any earlier run is cancelled and disposed first so only one token source is live.
         if (_reviewCts != null)
@@ -497,11 +510,6 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
             _log.SetMeta("trigger", "party_switch");
             _log.SetMeta("party_role", _chosenRole);
             _log.SetMeta("model_selected", _currentModelId);
-            ActivateSelectedWordDocument();
-            if (_doc == null)
-            {
-                _shell.ShowToast("Please make sure the selected Word document is open.", ToastKind.Warning); return;
-            }
             // The live document text, with tracked changes treated as accepted, becomes the new
             // anchor used to locate terms.
             _currentInput = await GetCurrentInputAsIfAcceptedAsync();
@@ -1630,7 +1638,16 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
             // change the document's content range.
             var r = _doc.Content.Duplicate;
             r.ShowAll = false;
-            return r.Text ?? string.Empty;
+            // ShowAll leaves tracked deletions in Range.Text, so the text is read around each
+            // deletion.
+            var text = new StringBuilder();
+            int at = r.Start;
+            foreach (var deleted in r.Revisions.Cast<Revision>().Where(v => v.Type == WdRevisionType.wdRevisionDelete).Select(v => v.Range).OrderBy(v => v.Start))
+            {
+                if (deleted.Start > at) text.Append(_doc.Range(at, deleted.Start).Text);
+                at = Math.Max(at, deleted.End);
+            }
+            return text.Append(_doc.Range(at, r.End).Text).ToString();
         }
         finally { _wordOpGate.Release(); }
     }

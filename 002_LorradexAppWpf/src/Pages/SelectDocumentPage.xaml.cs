@@ -560,16 +560,22 @@ namespace Lorradex.App.Wpf.Pages
                 return;
             }
 
+            // The token source is set before the usage check, so a second click while it runs is
+            // ignored.
+            var cts = _continueCts = new CancellationTokenSource();
+
             // Checks usage against billing before any UI change, so a refusal leaves the page as
             // it was.
             if (!await PageShared.EnsureUsageAllowedAsync(_session, _shell, _billingInitTask))
+            {
+                cts.Dispose();
+                _continueCts = null;
                 return;
+            }
 
             // Each review starts a fresh run log, and the previous one is disposed.
             _log?.Dispose();
             _log = ReviewRunLogger.Begin();
-
-            _continueCts = new CancellationTokenSource();
 
             try
             {
@@ -626,9 +632,9 @@ namespace Lorradex.App.Wpf.Pages
             {
                 _log?.Fail(tce);
 
-                // If the token was cancelled by SelectAnotherDocument_Click, it was disposed and
-                // nulled, so this reads as false.
-                bool userCancelled = _continueCts?.IsCancellationRequested == true;
+                // SelectAnotherDocument_Click may have nulled the field, so this run's own source
+                // tells a user cancel from a timeout.
+                bool userCancelled = cts.IsCancellationRequested;
                 Status(userCancelled ? "Review cancelled." : "Timeout: The service provider did not respond in time.");
 
                 BusyBar.Visibility = Visibility.Collapsed;
@@ -664,8 +670,9 @@ namespace Lorradex.App.Wpf.Pages
             {
                 DisableActions(busy: false);
 
-                _continueCts?.Dispose();
-                _continueCts = null;
+                // A review started after this one was cancelled keeps its own token source.
+                cts.Dispose();
+                if (_continueCts == cts) _continueCts = null;
             }
         }
 
@@ -680,7 +687,7 @@ namespace Lorradex.App.Wpf.Pages
             if (!confirm) return;
 
             // Cancelling here makes the running review throw. The token source is then disposed
-            // and nulled, so its finally block sees null.
+            // and nulled, so a new review can start while that one unwinds.
             if (_continueCts != null)
             {
                 StatusText.Text = "Cancelling…";

@@ -196,8 +196,10 @@ internal static class PageShared
         var now = DateTime.UtcNow;
 
         // A fresh cached result for the same model is returned for up to five minutes unless a
-        // refresh is forced.
+        // refresh is forced. While a load runs, the model id is already the new one but the status
+        // and time may still be another model's, so the running load is joined instead.
         if (!force &&
+            session.ProviderStatusTask == null &&
             string.Equals(session.ProviderStatusModelId, modelId, StringComparison.OrdinalIgnoreCase) &&
             (now - session.ProviderStatusCheckedUtc) < ProviderStatusTtl)
         {
@@ -224,15 +226,20 @@ internal static class PageShared
             try
             {
                 var result = await GetProviderStatusAsync(modelId, modelGemini);
-                session.ProviderStatus = result;
-                session.ProviderStatusCheckedUtc = DateTime.UtcNow;
+                // A load overtaken by one for another model leaves the cache to that one.
+                if (string.Equals(session.ProviderStatusModelId, modelId, StringComparison.OrdinalIgnoreCase))
+                {
+                    session.ProviderStatus = result;
+                    session.ProviderStatusCheckedUtc = DateTime.UtcNow;
+                }
                 return result;
             }
             finally
             {
                 // Cleared in finally so a failed load does not block later refreshes; the cached
-                // status and time stay unchanged on failure.
-                session.ProviderStatusTask = null;
+                // status and time stay unchanged on failure. A newer load's task is left alone.
+                if (string.Equals(session.ProviderStatusModelId, modelId, StringComparison.OrdinalIgnoreCase))
+                    session.ProviderStatusTask = null;
             }
         }
     }

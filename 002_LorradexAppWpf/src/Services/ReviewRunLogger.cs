@@ -87,14 +87,11 @@ public sealed class ReviewRunLogger : IDisposable
     }
 
     /// <summary>
-    /// Mark the logger as finished only (use when caller already wrote final row).
+    /// Write the run's row with an empty error and mark the logger as finished.
     /// </summary>
     public void Finish()
     {
-        lock (_lock)
-        {
-            _finished = true;
-        }
+        WriteLine("");
     }
 
     public void Fail(Exception ex)
@@ -128,8 +125,8 @@ public sealed class ReviewRunLogger : IDisposable
     {
         lock (_lock)
         {
-            // Only one row is ever written per logger; Finish, Dispose or an earlier Fail all stop
-            // further writes.
+            // Only one row is ever written per logger; Dispose or an earlier Finish or Fail all
+            // stop further writes.
             if (_finished) return;
             _finished = true;
             _errorText = errorText ?? "";

@@ -29,8 +29,8 @@ public static class UpdateService
         Version currentVersion,
         CancellationToken ct = default)
     {
-        // Every exception is returned as NetworkError instead of thrown, including cancellation
-        // through ct and malformed JSON.
+        // Every exception is returned instead of thrown: malformed JSON as InvalidResponse, any
+        // other, including cancellation through ct, as NetworkError.
         try
         {
             var json = await http.GetStringAsync(updateInfoUrl, ct);
@@ -85,6 +85,16 @@ public static class UpdateService
                 downloadUrl,
                 info.Notes,
                 null);
+        }
+        catch (JsonException ex)
+        {
+            return new UpdateCheckResult(
+                UpdateCheckState.InvalidResponse,
+                currentVersion,
+                null,
+                null,
+                null,
+                ex.Message);
         }
         catch (Exception ex)
         {

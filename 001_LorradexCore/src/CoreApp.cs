@@ -113,18 +113,18 @@ namespace Lorradex.Core
             if (two?.Assignments is null || two.Assignments.Count != 2)
                 return Array.Empty<string>();
 
-            var a2 = two.Assignments[0];
-            var b2 = two.Assignments[1];
+            var first = two.Assignments[0];
+            var second = two.Assignments[1];
             // RoleIndex indexes RoleTaxonomy directly; an out-of-range index throws
             // ArgumentOutOfRangeException.
-            var a2RoleLabel = two.RoleTaxonomy[a2.RoleIndex];
-            var b2RoleLabel = two.RoleTaxonomy[b2.RoleIndex];
+            var firstRoleLabel = two.RoleTaxonomy[first.RoleIndex];
+            var secondRoleLabel = two.RoleTaxonomy[second.RoleIndex];
 
             // Each label reads "Name — Role", for example "Acme Ltd — Supplier".
             return new[]
             {
-                $"{a2.PartyName} — {a2RoleLabel}",
-                $"{b2.PartyName} — {b2RoleLabel}",
+                $"{first.PartyName} — {firstRoleLabel}",
+                $"{second.PartyName} — {secondRoleLabel}",
             };
         }
 

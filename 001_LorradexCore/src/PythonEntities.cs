@@ -123,11 +123,8 @@ namespace Lorradex.Core
             }
 
             // Otherwise just pick the max version found
-            var pairs = EnumerateDictionaryPaths()
-                .Select(pair => (install: pair.install, ver: pair.version));
-
-            var paths = pairs
-                .Select(p => ResolvePythonDllFromInstallDir(p.install, p.ver))
+            var paths = EnumerateInstallPaths()
+                .Select(p => ResolvePythonDllFromInstallDir(p.install, p.version))
                 .Where(File.Exists)
                 .ToList();
 
@@ -155,7 +152,7 @@ namespace Lorradex.Core
         // Scan all registered installs for the given version and return its DLL if present
         internal static string? FindPythonDllInRegisteredInstalls(string version)
         {
-            foreach (var (install, ver) in EnumerateDictionaryPaths())
+            foreach (var (install, ver) in EnumerateInstallPaths())
             {
                 if (ver != version) continue;
 
@@ -213,7 +210,7 @@ namespace Lorradex.Core
         }
 
         // Enumerate all InstallPath values across hives/views
-        internal static IEnumerable<(string install, string version)> EnumerateDictionaryPaths()
+        internal static IEnumerable<(string install, string version)> EnumerateInstallPaths()
         {
             // Order sets yield order: current user before local machine, 64-bit view before 32-bit
             // view. The same install can come up more than once.
@@ -246,14 +243,14 @@ namespace Lorradex.Core
                 }
 
                 // Non-standard: SOFTWARE\Python\*\<ver>\InstallPath
-                using (var pyCore = root.OpenSubKey(@"SOFTWARE\Python"))
+                using (var pythonKey = root.OpenSubKey(@"SOFTWARE\Python"))
                 {
-                    if (pyCore is not null)
+                    if (pythonKey is not null)
                     {
                         // PythonCore is skipped here because the loop above already handled it.
-                        foreach (var company in pyCore.GetSubKeyNames().Where(n => !string.Equals(n, "PythonCore", StringComparison.OrdinalIgnoreCase)))
+                        foreach (var company in pythonKey.GetSubKeyNames().Where(n => !string.Equals(n, "PythonCore", StringComparison.OrdinalIgnoreCase)))
                         {
-                            using var companyKey = pyCore.OpenSubKey(company);
+                            using var companyKey = pythonKey.OpenSubKey(company);
                             if (companyKey is null) continue;
 
                             foreach (var ver in companyKey.GetSubKeyNames())

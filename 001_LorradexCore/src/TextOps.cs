@@ -23,8 +23,7 @@ namespace Lorradex.Core
             // normalize EOL
             var normalized = text.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\u000B", "\n");
 
-            var comparison = StringComparison.OrdinalIgnoreCase;
-            var start = normalized.IndexOf("between", comparison);
+            var start = normalized.IndexOf("between", StringComparison.OrdinalIgnoreCase);
             if (start < 0)
             {
                 // Without "between" the preamble is the first 1000 normalized chars, or all of

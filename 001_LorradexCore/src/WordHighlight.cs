@@ -136,8 +136,8 @@ namespace Lorradex.Core
 
             var (s, e) = span.Value;
             // The pair covers from the start anchor's first character to the end anchor's last.
-            var span1 = TryRange(doc, s.Start, e.End);
-            if (span1 != null) return ToSentenceRange(doc, span1);
+            var pairRange = TryRange(doc, s.Start, e.End);
+            if (pairRange != null) return ToSentenceRange(doc, pairRange);
             return null;
         }
 
@@ -149,20 +149,20 @@ namespace Lorradex.Core
             // empty text.
             if (string.IsNullOrWhiteSpace(anchor)) return null;
 
-            object docEnd;
+            int docEnd;
             try { docEnd = doc.Content.End; } catch (COMException) { return null; }
 
             // The window is [approx - radius, approx + radius] clipped to the document. Example:
             // approx 500, radius 2000 gives [0, 2500]. Math.Abs lets a negative radius act like a
             // positive one.
-            int start0 = Math.Max(0, approxCharPos - Math.Abs(radius));
-            int end0 = Math.Min((int)docEnd, approxCharPos + Math.Abs(radius));
+            int windowStart = Math.Max(0, approxCharPos - Math.Abs(radius));
+            int windowEnd = Math.Min(docEnd, approxCharPos + Math.Abs(radius));
 
             // 1) Search bounded window
             Range window = null;
             try
             {
-                window = TryRange(doc, start0, end0);
+                window = TryRange(doc, windowStart, windowEnd);
                 if (window != null)
                 {
                     ConfigureFind(window, anchor);
@@ -221,18 +221,17 @@ namespace Lorradex.Core
         {
             if (string.IsNullOrWhiteSpace(anchor)) return null;
 
-            object docEndObj;
-            try { docEndObj = doc.Content.End; } catch (COMException) { return null; }
-            int docEnd = (int)docEndObj;
+            int docEnd;
+            try { docEnd = doc.Content.End; } catch (COMException) { return null; }
 
             // The forward window is at least 1000 characters, whatever maxDistance is passed.
-            int end0 = Math.Min(docEnd, fromChar + Math.Max(1000, maxDistance));
+            int windowEnd = Math.Min(docEnd, fromChar + Math.Max(1000, maxDistance));
 
             // window first
             Range window = null;
             try
             {
-                window = TryRange(doc, fromChar, end0);
+                window = TryRange(doc, fromChar, windowEnd);
                 if (window != null)
                 {
                     ConfigureFind(window, anchor);
@@ -282,7 +281,6 @@ namespace Lorradex.Core
             if (string.IsNullOrWhiteSpace(anchor)) return results;
 
             int docEnd;
-            // Range.End is an int here, unlike the object-typed reads in the methods above.
             try { docEnd = doc.Content.End; }
             catch (COMException) { return results; }
 
@@ -580,7 +578,6 @@ namespace Lorradex.Core
                 for (int iter = 0; iter < maxFirstTokenHits; iter++)
                 {
                     // Find a candidate first token inside the current search window
-                    bool hitFirst;
                     int fs, fe;
                     try
                     {
@@ -588,9 +585,8 @@ namespace Lorradex.Core
                         // Ensure whole word to avoid "under" inside "undermine"
                         search.Find.MatchWholeWord = true;
 
-                        hitFirst = (bool)search.Find.Execute();
                         // Reaching the end of the scope without a hit ends the whole search.
-                        if (!hitFirst) return null; // no more occurrences
+                        if (!search.Find.Execute()) return null; // no more occurrences
 
                         fs = search.Start;
                         fe = search.End;
@@ -632,7 +628,7 @@ namespace Lorradex.Core
                             ConfigureFind(wr, tok, false); // search backward within this window
                             wr.Find.MatchWholeWord = true;
 
-                            if (!(bool)wr.Find.Execute()) { okBackward = false; break; }
+                            if (!wr.Find.Execute()) { okBackward = false; break; }
                         }
                         catch (COMException) { okBackward = false; break; }
                         finally
@@ -679,8 +675,7 @@ namespace Lorradex.Core
                             ConfigureFind(wr, toks[k], true); // forward within window
                             wr.Find.MatchWholeWord = true;
 
-                            bool hit = (bool)wr.Find.Execute();
-                            if (!hit) { okForward = false; break; }
+                            if (!wr.Find.Execute()) { okForward = false; break; }
 
                             // advance current end; start remains at first token start
                             curEnd = wr.End;
@@ -785,9 +780,9 @@ namespace Lorradex.Core
                     {
                         // The text before the heading and the text after it make the paragraph
                         // that follows it.
-                        string prefix = (toParas[0].Substring(0, p).TrimEnd() + " " + toParas[0].Substring(p + firstLive.Length).TrimStart()).TrimEnd();
+                        string remainder = (toParas[0].Substring(0, p).TrimEnd() + " " + toParas[0].Substring(p + firstLive.Length).TrimStart()).TrimEnd();
                         toParas[0] = firstLive;
-                        if (!string.IsNullOrWhiteSpace(prefix)) toParas.Insert(1, prefix.TrimStart());
+                        if (!string.IsNullOrWhiteSpace(remainder)) toParas.Insert(1, remainder.TrimStart());
                     }
                     else if (p < 0)
                     {
@@ -952,12 +947,12 @@ namespace Lorradex.Core
                 // Example: if normalized [3,7) maps to raw 3 and 9, the slice is toText[3..9).
                 if (normEnd > toMap.Length - 1) normEnd = toMap.Length - 1;
 
-                int a = toMap[normStart];
-                int b = toMap[normEnd];
-                if (b < a) b = a;
-                if (a < 0) a = 0;
-                if (b > toText.Length) b = toText.Length;
-                return toText.Substring(a, b - a);
+                int rawStart = toMap[normStart];
+                int rawEnd = toMap[normEnd];
+                if (rawEnd < rawStart) rawEnd = rawStart;
+                if (rawStart < 0) rawStart = 0;
+                if (rawEnd > toText.Length) rawEnd = toText.Length;
+                return toText.Substring(rawStart, rawEnd - rawStart);
             }
 
             // Last editable position of the paragraph containing pos (before EOP / cell marker)
@@ -1419,9 +1414,9 @@ namespace Lorradex.Core
                         {
                             // The text before the heading and the text after it make the
                             // paragraph that follows it.
-                            string prefix = (newTexts[0].Substring(0, p).TrimEnd() + " " + newTexts[0].Substring(p + firstLive.Length).TrimStart()).TrimEnd();
+                            string remainder = (newTexts[0].Substring(0, p).TrimEnd() + " " + newTexts[0].Substring(p + firstLive.Length).TrimStart()).TrimEnd();
                             newTexts[0] = firstLive;
-                            if (!string.IsNullOrWhiteSpace(prefix)) newTexts.Insert(1, prefix.TrimStart());
+                            if (!string.IsNullOrWhiteSpace(remainder)) newTexts.Insert(1, remainder.TrimStart());
                         }
                         else if (p < 0)
                         {
@@ -1562,59 +1557,59 @@ namespace Lorradex.Core
 
             try
             {
-                var tmp = r.Paragraphs[1];
-                var pr = tmp.Range.Duplicate;
+                var para = r.Paragraphs[1];
+                var paraRange = para.Range.Duplicate;
 
-                var lf = tmp.Range.ListFormat;
+                var listFormat = para.Range.ListFormat;
                 // Only numbered or bulleted paragraphs have a label to skip; for others the range
                 // comes back as given.
-                if (lf != null && lf.ListType != WdListType.wdListNoNumbering)
+                if (listFormat != null && listFormat.ListType != WdListType.wdListNoNumbering)
                 {
                     // we only use listString length
-                    string listString = lf?.ListString ?? string.Empty;
+                    string listString = listFormat?.ListString ?? string.Empty;
 
-                    TD($"[TD][List] label='{Esc(listString, 50)}' paraStart={pr.Start} paraEnd={pr.End} paraText='{Esc(pr.Text, 180)}'");
+                    TD($"[TD][List] label='{Esc(listString, 50)}' paraStart={paraRange.Start} paraEnd={paraRange.End} paraText='{Esc(paraRange.Text, 180)}'");
 
                     if (listString.Length > 0)
                     {
                         // Peek at actual paragraph text to see whether it starts with the label
-                        string t = pr.Text;
+                        string paraText = paraRange.Text;
                         int shift = 0;
 
                         // The shift happens only when the paragraph text really starts with the
                         // label string, because Range.Text may or may not include the generated
                         // label.
-                        if (t.StartsWith(listString, StringComparison.Ordinal))
+                        if (paraText.StartsWith(listString, StringComparison.Ordinal))
                         {
                             shift += listString.Length;
 
                             // Account for tab or space right after label
-                            if (shift < t.Length)
+                            if (shift < paraText.Length)
                             {
                                 // Example: label "(a)" followed by a tab gives a shift of 4; with
                                 // a space instead, also 4.
-                                if (t[shift] == '\t' || t[shift] == ' ') shift++;
+                                if (paraText[shift] == '\t' || paraText[shift] == ' ') shift++;
                             }
 
                             // Also handle common punctuation sequences that appear after labels
                             // (e.g., "(a)" + " " or "1." + " " patterns)
-                            if (shift < t.Length && shift > 0)
+                            if (shift < paraText.Length && shift > 0)
                             {
-                                if (t[shift - 1] == ')' || t[shift - 1] == '.')
+                                if (paraText[shift - 1] == ')' || paraText[shift - 1] == '.')
                                 {
-                                    if (t[shift] == ' ') shift++;
+                                    if (paraText[shift] == ' ') shift++;
                                 }
                             }
 
-                            pr.Start = pr.Start + shift;
+                            paraRange.Start = paraRange.Start + shift;
 
-                            TD($"[TD][List] shiftedStartBy={shift} newPrStart={pr.Start}");
+                            TD($"[TD][List] shiftedStartBy={shift} newPrStart={paraRange.Start}");
                         }
                     }
 
                     // The new start is never before the original start nor after its end, so only
                     // a label overlapping the start of the span is skipped.
-                    r.Start = Math.Min(Math.Max(r.Start, pr.Start), r.End);
+                    r.Start = Math.Min(Math.Max(r.Start, paraRange.Start), r.End);
                 }
             }
             catch
@@ -1711,13 +1706,11 @@ namespace Lorradex.Core
 
             if (select) rng.Select();
 
-            object rObj = rng;
-
             var win = doc.Application.ActiveWindow;
 
             // ScrollIntoView takes the first argument as an object value and the second by
             // reference.
-            object arg = rObj;            // passed by value, not as a ref
+            object arg = rng;             // passed by value, not as a ref
             object wdTrue = true;
             win.ScrollIntoView(arg, ref wdTrue);
         }
@@ -1759,12 +1752,9 @@ namespace Lorradex.Core
         /// </summary>
         private static Range TryRange(Document doc, int start, int end)
         {
-            int s = start;
-            int e = end;
-
             try
             {
-                (s, e) = NormalizeSpan(doc, start, end);
+                var (s, e) = NormalizeSpan(doc, start, end);
                 return doc.Range(s, e);
             }
             catch (COMException)
@@ -2008,14 +1998,14 @@ namespace Lorradex.Core
             internal sealed class TokenIndex
             {
                 // charSpans[i] corresponds to words[i]
-                public readonly List<(int s, int e)> Words;
-                public TokenIndex(List<(int s, int e)> words) => Words = words;
-                public int Count => Words.Count;
+                public readonly List<(int s, int e)> CharSpans;
+                public TokenIndex(List<(int s, int e)> charSpans) => CharSpans = charSpans;
+                public int Count => CharSpans.Count;
                 /// <summary>
                 /// Spans are [s,e) character offsets in the tokenized text, for use by the span
                 /// conversion helpers.
                 /// </summary>
-                public (int s, int e) this[int i] => Words[i];
+                public (int s, int e) this[int i] => CharSpans[i];
             }
 
             // Aligns by WORDS, but returns word-token ranges so CALLERS can map to char spans.

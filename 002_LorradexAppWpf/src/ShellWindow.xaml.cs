@@ -74,7 +74,7 @@ namespace Lorradex.App.Wpf
         {
             if (args == null || args.Length == 0) return;
 
-            var url = System.Linq.Enumerable.FirstOrDefault(args, a =>
+            var url = args.FirstOrDefault(a =>
                 a.StartsWith("lorradex://", StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrWhiteSpace(url)) return;
 

@@ -19,10 +19,10 @@ public partial class AboutPage : Page
     private void Page_Loaded(object sender, RoutedEventArgs e)
     {
         // The entry assembly can be null, so this falls back to the assembly holding this page.
-        var v = Assembly.GetEntryAssembly()?.GetName().Version
+        var version = Assembly.GetEntryAssembly()?.GetName().Version
                 ?? Assembly.GetExecutingAssembly().GetName().Version;
-        if (v is not null)
-            VersionText.Text = $"version {v.Major}.{v.Minor}.{v.Build}";
+        if (version is not null)
+            VersionText.Text = $"version {version.Major}.{version.Minor}.{version.Build}";
         else
             VersionText.Text = "";
     }

@@ -319,7 +319,7 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
             SelectedHighlightColor = Enum.IsDefined(typeof(WdColorIndex), _session.PreferredHighlightColorIndex)
                 ? (WdColorIndex)_session.PreferredHighlightColorIndex
                 : WdColorIndex.wdGray25;
-            // Default to Step 1: Highlight tab on first load.
+            // Default to the Highlight tab on first load.
             MainTabs.SelectedIndex = 0;
 
             // Let the page render once before doing Word work.
@@ -818,7 +818,7 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
             // Fallback for unsaved docs or picker quirks: SaveFormat 12 = docx, 13 = docm
             try
             {
-                var fmt = (WdSaveFormat)(int)_doc.SaveFormat;
+                var fmt = (WdSaveFormat)_doc.SaveFormat;
                 isModernWord = fmt == WdSaveFormat.wdFormatXMLDocument || fmt == WdSaveFormat.wdFormatXMLDocumentMacroEnabled;
             }
             catch (COMException cex) when (IsWordBusy(cex))
@@ -1017,17 +1017,17 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
 
         var notes = TryGetNotesFromSameItem(source);
         // Disable actions inside this term while redraft applies
-        var container = source as WinControls.Button;
+        var redraftBtn = source as WinControls.Button;
         // The Notes toggle is found inside the same list item, so only this term's controls are
         // locked during the redraft.
         var listItem = FindAncestor<WinControls.ListBoxItem>(source);
-        var expander = listItem != null ? FindDescendant<ToggleButton>(listItem, "NotesToggle") : null;
-        var prevBtnEnabled = container?.IsEnabled ?? true;
-        var prevNotesEnabled = expander?.IsEnabled ?? true;
+        var notesToggle = listItem != null ? FindDescendant<ToggleButton>(listItem, "NotesToggle") : null;
+        var prevBtnEnabled = redraftBtn?.IsEnabled ?? true;
+        var prevNotesEnabled = notesToggle?.IsEnabled ?? true;
         // Previous enabled states are saved and restored in the finally instead of forcing them
         // back on.
-        if (container != null) container.IsEnabled = false;
-        if (expander != null) expander.IsEnabled = false;
+        if (redraftBtn != null) redraftBtn.IsEnabled = false;
+        if (notesToggle != null) notesToggle.IsEnabled = false;
 
         try
         {
@@ -1091,8 +1091,8 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
         finally
         {
             // Restore button state
-            if (container != null) container.IsEnabled = prevBtnEnabled;
-            if (expander != null) expander.IsEnabled = prevNotesEnabled;
+            if (redraftBtn != null) redraftBtn.IsEnabled = prevBtnEnabled;
+            if (notesToggle != null) notesToggle.IsEnabled = prevNotesEnabled;
         }
     }
 
@@ -1289,8 +1289,7 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
             var insertedEnd = range.End;
             var after = _doc.Range(insertedEnd, insertedEnd);
             after.Select();
-            object sel2 = after;
-            _doc.Application.ActiveWindow.ScrollIntoView(sel2, true);
+            _doc.Application.ActiveWindow.ScrollIntoView(after, true);
         }
         catch (COMException ex)
         {
@@ -1547,14 +1546,14 @@ public partial class ReviewPage : WinControls.Page, System.ComponentModel.INotif
                 return;
             }
 
-            var t = _terms[index];
+            var term = _terms[index];
 
             Microsoft.Office.Interop.Word.Range? range = null;
             try
             {
                 // Terms are located against _anchorInputText, the text the review ran on, not the
                 // live document text, so offsets match what the model saw.
-                range = WordHighlight.GetSentenceRangeForTerm(_doc, _anchorInputText, t);
+                range = WordHighlight.GetSentenceRangeForTerm(_doc, _anchorInputText, term);
             }
             catch { }
 

@@ -67,7 +67,7 @@ namespace Lorradex.App.Wpf.Pages
         private readonly SessionService _session;
         private readonly ShellWindow _shell;
         private ChatClient _chat;
-        private string _currentModelId = "gemini-2.5-flash-lite";
+        private string _currentModelId = modelGemini;
         private const string modelGpt = "gpt-4o-mini";
         private const string modelGemini = "gemini-2.5-flash-lite";
 
@@ -196,7 +196,7 @@ namespace Lorradex.App.Wpf.Pages
         private async void Page_Loaded(object sender, RoutedEventArgs e)
         {
             // Blocks model switching until the chat client exists and _modelSelectionReady is set.
-            DisableActions(busy: true);
+            SetBusy(busy: true);
 
             // The warning is static, so it shows at most once per process even when the page is
             // recreated.
@@ -279,7 +279,7 @@ namespace Lorradex.App.Wpf.Pages
             }
             finally
             {
-                DisableActions(busy: false);
+                SetBusy(busy: false);
             }
         }
 
@@ -359,8 +359,7 @@ namespace Lorradex.App.Wpf.Pages
             for (int i = Documents.Count - 1; i >= 0; i--)
             {
                 var existing = Documents[i];
-                bool still = snapshot.Any(s => string.Equals(s.FullName, existing.FullName, StringComparison.OrdinalIgnoreCase));
-                if (!still) Documents.RemoveAt(i);
+                if (!snapshot.Any(s => string.Equals(s.FullName, existing.FullName, StringComparison.OrdinalIgnoreCase))) Documents.RemoveAt(i);
             }
 
             // After this loop Documents holds the snapshot's items in the snapshot's order. New
@@ -389,8 +388,7 @@ namespace Lorradex.App.Wpf.Pages
             // closed. With no previous selection, SelectedDocument is left as it was.
             if (!string.IsNullOrWhiteSpace(selectedKey))
             {
-                var still = Documents.FirstOrDefault(d => string.Equals(d.FullName, selectedKey, StringComparison.OrdinalIgnoreCase));
-                SelectedDocument = still;
+                SelectedDocument = Documents.FirstOrDefault(d => string.Equals(d.FullName, selectedKey, StringComparison.OrdinalIgnoreCase));
             }
 
             // Both properties are computed from Documents, so their bindings only update when they
@@ -483,7 +481,7 @@ namespace Lorradex.App.Wpf.Pages
             if (_pythonWarmupTask != null) await _pythonWarmupTask;
 
             Status("Detecting parties…");
-            var (two, marker) = await CoreApp.RunReviewStage_PreDetectPartiesAsync(_input, _chat, ct);
+            var (two, entities) = await CoreApp.RunReviewStage_PreDetectPartiesAsync(_input, _chat, ct);
 
             _two = two;
 
@@ -504,7 +502,7 @@ namespace Lorradex.App.Wpf.Pages
                     : Array.Empty<string>();
 
             BusyBar.Visibility = Visibility.Collapsed;
-            _shell.NavigateTo(new SelectPartyPage(_session, _shell, _two, marker, options, SelectedDocument!, _input, _currentModelId, SubscriptionStatus, _log));
+            _shell.NavigateTo(new SelectPartyPage(_session, _shell, _two, entities, options, SelectedDocument!, _input, _currentModelId, SubscriptionStatus, _log));
         }
 
         /// <summary>
@@ -579,7 +577,7 @@ namespace Lorradex.App.Wpf.Pages
 
             try
             {
-                DisableActions(busy: true);
+                SetBusy(busy: true);
                 // Polling is stopped while reviewing, so the list does not change under the
                 // running review. Every exit path below restarts it.
                 StopDocumentsPolling();
@@ -668,7 +666,7 @@ namespace Lorradex.App.Wpf.Pages
             }
             finally
             {
-                DisableActions(busy: false);
+                SetBusy(busy: false);
 
                 // A review started after this one was cancelled keeps its own token source.
                 cts.Dispose();
@@ -705,7 +703,7 @@ namespace Lorradex.App.Wpf.Pages
             StartDocumentsPolling();
         }
 
-        private void DisableActions(bool busy)
+        private void SetBusy(bool busy)
         {
             ModelComboBox.IsEnabled = !busy;
         }
@@ -717,12 +715,12 @@ namespace Lorradex.App.Wpf.Pages
 
         private static void ConfigureWordView(Microsoft.Office.Interop.Word.Application app)
         {
-            Microsoft.Office.Interop.Word.Window? w = app.ActiveWindow;
-            if (w == null) return;
+            Microsoft.Office.Interop.Word.Window? wordWindow = app.ActiveWindow;
+            if (wordWindow == null) return;
 
-            w.View.Type = Microsoft.Office.Interop.Word.WdViewType.wdPrintView;
-            w.View.DisplayPageBoundaries = true;
-            w.View.Zoom.Percentage = 100;
+            wordWindow.View.Type = Microsoft.Office.Interop.Word.WdViewType.wdPrintView;
+            wordWindow.View.DisplayPageBoundaries = true;
+            wordWindow.View.Zoom.Percentage = 100;
         }
 
         [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
@@ -765,14 +763,14 @@ namespace Lorradex.App.Wpf.Pages
             int heightPx = (int)Math.Round(heightDip * dpi.DpiScaleY);
             int wordWidthPx = (int)Math.Round(wordWidthDip * dpi.DpiScaleX);
 
-            var w = wordApp.ActiveWindow;
-            if (w == null) return;
+            var wordWindow = wordApp.ActiveWindow;
+            if (wordWindow == null) return;
 
             // Word must be in normal state before it is moved; a maximised window would ignore the
             // new bounds.
-            w.WindowState = Microsoft.Office.Interop.Word.WdWindowState.wdWindowStateNormal;
+            wordWindow.WindowState = Microsoft.Office.Interop.Word.WdWindowState.wdWindowStateNormal;
 
-            IntPtr hwnd = (IntPtr)w.Hwnd;
+            IntPtr hwnd = (IntPtr)wordWindow.Hwnd;
 
             ShowWindow(hwnd, SW_RESTORE);
             MoveWindow(hwnd, leftPx, topPx, wordWidthPx, heightPx, true);

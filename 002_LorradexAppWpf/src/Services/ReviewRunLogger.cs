@@ -8,7 +8,7 @@ namespace Lorradex.App.Wpf.Services;
 
 /// <summary>
 /// Writes one CSV row per review call with per-step durations.
-/// Output file: %APPDATA%\\LorradexApp\\logs\\review-runs.csv
+/// Output file: %APPDATA%\LorradexApp\logs\review-runs.csv
 /// </summary>
 public sealed class ReviewRunLogger : IDisposable
 {

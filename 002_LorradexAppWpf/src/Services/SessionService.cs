@@ -25,7 +25,7 @@ public class SessionService
     public int UsedTokens { get; set; }
     public bool WithinLimit { get; set; }
     public string? PreferredModelId { get; set; } = "";
-    public int PreferredHighlightColorIndex { get; set; } = 16;
+    public int PreferredHighlightColorIndex { get; set; } = (int)Microsoft.Office.Interop.Word.WdColorIndex.wdGray25;
     public string? CustomerApiKey { get; set; }
     public Task? BillingInitTask { get; set; }
     public string ProviderStatus { get; set; } = "Unknown";
